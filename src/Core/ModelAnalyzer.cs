@@ -79,7 +79,8 @@ public static class ModelAnalyzer
                 FieldId = prop.Name,
                 DisplayName = columnAttr?.Name ?? HumanizeName(prop.Name),
                 DataType = resolvedType,
-                Order = columnAttr?.Order ?? order,
+                // int.MaxValue is the attribute's "not set" value, so it keeps the declaration order.
+                Order = columnAttr is { Order: not int.MaxValue } ? columnAttr.Order : order,
                 Decimals = resolvedDecimals,
                 Format = columnAttr?.Format,
                 CurrencySymbol = columnAttr?.CurrencySymbol,

@@ -36,11 +36,10 @@ public sealed class WordDocument : IDisposable
         MainPart = _package.AddMainDocumentPart();
         MainPart.Document = new Document(_body);
         MainPart.AddNewPart<StyleDefinitionsPart>().Styles = CreateStyles();
-        BuiltinDocumentProperties = new BuiltinDocumentProperties(_package);
     }
 
     /// <summary>Title, author and the other core properties of the package.</summary>
-    public BuiltinDocumentProperties BuiltinDocumentProperties { get; }
+    public BuiltinDocumentProperties BuiltinDocumentProperties { get; } = new();
 
     internal MainDocumentPart MainPart { get; }
 
@@ -68,8 +67,11 @@ public sealed class WordDocument : IDisposable
     /// <summary>Writes the document as a .docx package into <paramref name="stream"/>.</summary>
     public void Save(Stream stream)
     {
-        // Clone saves the parts first, so the copy holds everything added so far.
+        // Clone saves the parts first, so the copy holds everything added so far; the core
+        // properties are not cloned and are written on the copy.
         using var copy = _package.Clone(stream);
+        copy.PackageProperties.Title = BuiltinDocumentProperties.Title;
+        copy.PackageProperties.Creator = BuiltinDocumentProperties.Creator;
     }
 
     internal uint NextDrawingId() => ++_lastDrawingId;
@@ -130,22 +132,7 @@ public sealed class WordDocument : IDisposable
 /// <summary>Core properties of the package (title, creator).</summary>
 public sealed class BuiltinDocumentProperties
 {
-    private readonly OpenXmlPackage _package;
+    public string? Title { get; set; }
 
-    internal BuiltinDocumentProperties(OpenXmlPackage package)
-    {
-        _package = package;
-    }
-
-    public string? Title
-    {
-        get => _package.PackageProperties.Title;
-        set => _package.PackageProperties.Title = value;
-    }
-
-    public string? Creator
-    {
-        get => _package.PackageProperties.Creator;
-        set => _package.PackageProperties.Creator = value;
-    }
+    public string? Creator { get; set; }
 }

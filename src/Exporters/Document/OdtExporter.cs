@@ -552,10 +552,9 @@ internal class OdtExporter
         writer.WriteStartElement("text", "p", NsText);
         writer.WriteStartElement("draw", "frame", NsDraw);
         writer.WriteAttributeString("draw", "name", NsDraw, "Logo");
-        // The width and height are interpolated with the current culture. Where the decimal
-        // separator is a comma, 2.5 becomes "2,5cm".
-        writer.WriteAttributeString("svg", "width", NsSvg, $"{image.WidthCm}cm");
-        writer.WriteAttributeString("svg", "height", NsSvg, $"{image.HeightCm}cm");
+        // ODF lengths always take a dot as decimal separator, whatever the current culture is.
+        writer.WriteAttributeString("svg", "width", NsSvg, FormattableString.Invariant($"{image.WidthCm}cm"));
+        writer.WriteAttributeString("svg", "height", NsSvg, FormattableString.Invariant($"{image.HeightCm}cm"));
         writer.WriteAttributeString("text", "anchor-type", NsText, "paragraph");
 
         writer.WriteStartElement("draw", "image", NsDraw);
