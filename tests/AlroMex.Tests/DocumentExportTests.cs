@@ -138,6 +138,10 @@ public class DocumentExportTests
     [Fact]
     public async Task HeaderImage_IsEmbeddedInOdtAndDocx()
     {
+        // Las medidas ODF llevan punto decimal aunque la cultura actual use coma
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        CultureInfo.CurrentCulture = comma;
         using (var odt = await Export(ExportFormat.Odt, DocumentLayout.LabelValue, Logo()))
         {
             using (var zip = new ZipArchive(odt.Stream, ZipArchiveMode.Read, leaveOpen: true))
