@@ -38,7 +38,7 @@ public sealed class WordDocument : IDisposable
         MainPart.AddNewPart<StyleDefinitionsPart>().Styles = CreateStyles();
     }
 
-    /// <summary>Title, author and the other core properties of the package.</summary>
+    /// <summary>Title and author written to the core properties of the package.</summary>
     public BuiltinDocumentProperties BuiltinDocumentProperties { get; } = new();
 
     internal MainDocumentPart MainPart { get; }
