@@ -37,9 +37,11 @@ public class TabularExportTests
     }
 
     [Fact]
-    public async Task AnnotatedListToOds_WritesStoredMimetypeTypedValuesAndSpans()
+    public async Task AnnotatedListToOds_WritesStoredMimetypeTypedValuesSpansAndZebraRows()
     {
-        using var result = await _exporter.ExportAsync(Orders(), ExportFormat.Ods, Options());
+        var options = Options();
+        options.Style = new TabularStyle { ZebraStriping = true, ZebraColor = "#ddeeff" };
+        using var result = await _exporter.ExportAsync(Orders(), ExportFormat.Ods, options);
 
         using (var zip = new ZipArchive(result.Stream, ZipArchiveMode.Read, leaveOpen: true))
         {
@@ -50,7 +52,8 @@ public class TabularExportTests
             Assert.Equal("application/vnd.oasis.opendocument.spreadsheet", reader.ReadToEnd());
         }
 
-        var rows = OdsRows(ReadOdfXml(result, "content.xml"));
+        var content = ReadOdfXml(result, "content.xml");
+        var rows = OdsRows(content);
         var groupRow = rows[0];
         Assert.Equal("2", groupRow[0].Attribute(TableNs + "number-columns-spanned")?.Value);
         Assert.Equal("3", groupRow[2].Attribute(TableNs + "number-columns-spanned")?.Value);
@@ -63,6 +66,11 @@ public class TabularExportTests
         Assert.Equal("currency", data[3].Attribute(OfficeNs + "value-type")?.Value);
         Assert.Equal("100", data[3].Attribute(OfficeNs + "value")?.Value);
         Assert.Equal("2026-03-02", data[4].Attribute(OfficeNs + "date-value")?.Value);
+
+        var zebra = content.Descendants(StyleNs + "style").Single(s => s.Attribute(StyleNs + "name")?.Value == "roDataZebra");
+        Assert.Equal("#ddeeff", zebra.Element(StyleNs + "table-row-properties")?.Attribute(FoNs + "background-color")?.Value);
+        var dataRowStyles = content.Descendants(TableNs + "table-row").Skip(2).Select(r => r.Attribute(TableNs + "style-name")?.Value);
+        Assert.Equal(["roData", "roDataZebra", "roData"], dataRowStyles);
     }
 
     [Fact]
@@ -96,11 +104,12 @@ public class TabularExportTests
             [
                 new ExportColumn { FieldId = "qty", DisplayName = "Cantidad", DataType = ExportDataType.Integer, Order = 2 },
                 new ExportColumn { FieldId = "sku", DisplayName = "Codigo", DataType = ExportDataType.Text, Order = 1 },
+                new ExportColumn { FieldId = "time", DisplayName = "Tiempo", DataType = ExportDataType.Time, Order = 3 },
             ]
         };
         var data = new List<IDictionary<string, object?>>
         {
-            new Dictionary<string, object?> { ["sku"] = "A-1", ["qty"] = 7 },
+            new Dictionary<string, object?> { ["sku"] = "A-1", ["qty"] = 7, ["time"] = new TimeSpan(5, 30, 0) },
             new Dictionary<string, object?> { ["sku"] = "B-2" },
         };
 
@@ -112,6 +121,8 @@ public class TabularExportTests
             Assert.Equal("A-1", sheet.Cell(2, 1).GetString());
             Assert.Equal(7, sheet.Cell(2, 2).GetDouble());
             Assert.True(sheet.Cell(3, 2).IsEmpty());
+            // La duracion se guarda como su numero de dias
+            Assert.Equal(5.5 / 24, sheet.Cell(2, 3).Value.GetUnifiedNumber(), 9);
         }
 
         definition.Columns.Add(new ExportColumn { FieldId = "note", DisplayName = "Nota" });

@@ -528,6 +528,7 @@ internal class OdsExporter
             writer.WriteStartElement("style", "table-row-properties", NsStyle);
             writer.WriteAttributeString("style", "row-height", NsStyle, "0.50cm");
             writer.WriteAttributeString("style", "use-optimal-row-height", NsStyle, "true");
+            writer.WriteAttributeString("fo", "background-color", NsFo, style.ZebraColor);
             writer.WriteEndElement();
             writer.WriteEndElement();
         }

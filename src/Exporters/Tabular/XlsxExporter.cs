@@ -536,10 +536,8 @@ internal class XlsxExporter
             return;
         }
 
-        // Guardar como fecha con tiempo para que Excel lo reconozca
-        var baseDate = new DateTime(1899, 12, 30);
-        var combined = baseDate.Add(timeValue.Value);
-        cell.SetValue(combined);
+        // Guardar como duración (número de días) para que Excel lo reconozca
+        cell.SetValue(timeValue.Value);
     }
 
     /// <summary>
