@@ -43,12 +43,12 @@ internal static class HtmlStripper
         // Decode HTML entities (SetHtml may return both forms)
         result = result
             .Replace("&nbsp;", " ")
-            .Replace("&amp;", "&")
             .Replace("&lt;", "<")
             .Replace("&gt;", ">")
             .Replace("&quot;", "\"")
             .Replace("&#39;", "'")
-            .Replace("&apos;", "'");
+            .Replace("&apos;", "'")
+            .Replace("&amp;", "&");
 
         // Collapse rare >2 consecutive newlines to max 2
         result = MultipleNewlines.Replace(result, "\n\n");

@@ -42,7 +42,7 @@ public static class ValueFormatter
 
     /// <summary>
     /// Returns null for null, DBNull, or text that does not parse. A double or float beyond the
-    /// decimal range throws OverflowException, and so do NaN and infinity.
+    /// decimal range gives null too, and so do NaN and infinity.
     /// </summary>
     public static decimal? ExtractNumericValue(object? value)
     {
@@ -54,8 +54,8 @@ public static class ValueFormatter
         return value switch
         {
             decimal d => d,
-            double dbl => (decimal)dbl,
-            float f => (decimal)f,
+            double dbl => double.IsFinite(dbl) && Math.Abs(dbl) < (double)decimal.MaxValue ? (decimal)dbl : null,
+            float f => float.IsFinite(f) && Math.Abs(f) < (float)decimal.MaxValue ? (decimal)f : null,
             int i => i,
             long l => l,
             short s => s,

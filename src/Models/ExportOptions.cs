@@ -5,7 +5,7 @@ namespace AlroMex.Models;
 /// <summary>
 /// Opciones comunes a las exportaciones tabulares y documentales.
 /// </summary>
-public abstract class ExportOptionsBase
+public abstract record ExportOptionsBase
 {
     /// <summary>Nombre del archivo generado; null = se deriva del titulo o la hoja.</summary>
     public string? FileName { get; set; }
@@ -23,7 +23,7 @@ public abstract class ExportOptionsBase
 /// <summary>
 /// Opciones de exportacion documental (Docx, Odt, Txt).
 /// </summary>
-public class DocumentOptions : ExportOptionsBase
+public record DocumentOptions : ExportOptionsBase
 {
     /// <summary>Titulo del documento; null = se toma de [ExportDocument] o de la definicion.</summary>
     public string? Title { get; set; }
@@ -38,7 +38,7 @@ public class DocumentOptions : ExportOptionsBase
 /// <summary>
 /// Opciones de exportacion tabular (Xlsx, Ods, Csv).
 /// </summary>
-public class TabularOptions : ExportOptionsBase
+public record TabularOptions : ExportOptionsBase
 {
     /// <summary>Nombre de la hoja; "Datos" se considera no establecido y se sustituye por el titulo.</summary>
     public string SheetName { get; set; } = "Datos";

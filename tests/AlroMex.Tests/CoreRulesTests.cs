@@ -52,6 +52,10 @@ public class CoreRulesTests
         Assert.Equal("", ValueFormatter.FormatAsText(DBNull.Value, text, Invariant));
         // Un valor que no encaja con el tipo se muestra tal cual
         Assert.Equal("n/d", ValueFormatter.FormatAsText("n/d", Column(ExportDataType.Integer), Invariant));
+        // NaN, infinito o un double fuera del rango de decimal tambien, sin excepcion
+        Assert.Equal(double.NaN.ToString(), ValueFormatter.FormatAsText(double.NaN, Column(ExportDataType.Decimal), Invariant));
+        Assert.Equal(1e30.ToString(), ValueFormatter.FormatAsText(1e30, Column(ExportDataType.Currency), Invariant));
+        Assert.Equal(float.PositiveInfinity.ToString(), ValueFormatter.FormatAsText(float.PositiveInfinity, percentage, Invariant));
     }
 
     [Fact]

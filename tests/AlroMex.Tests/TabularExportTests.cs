@@ -105,15 +105,18 @@ public class TabularExportTests
                 new ExportColumn { FieldId = "qty", DisplayName = "Cantidad", DataType = ExportDataType.Integer, Order = 2 },
                 new ExportColumn { FieldId = "sku", DisplayName = "Codigo", DataType = ExportDataType.Text, Order = 1 },
                 new ExportColumn { FieldId = "time", DisplayName = "Tiempo", DataType = ExportDataType.Time, Order = 3 },
+                new ExportColumn { FieldId = "usd", DisplayName = "Precio", DataType = ExportDataType.Currency, CurrencySymbol = "$", Order = 4 },
+                new ExportColumn { FieldId = "pct", DisplayName = "Margen", DataType = ExportDataType.Percentage, Subtotal = SubtotalType.Average, Order = 5 },
+                new ExportColumn { FieldId = "eur", DisplayName = "Coste", DataType = ExportDataType.Currency, CurrencySymbol = "€", Order = 6 },
             ]
         };
         var data = new List<IDictionary<string, object?>>
         {
-            new Dictionary<string, object?> { ["sku"] = "A-1", ["qty"] = 7, ["time"] = new TimeSpan(5, 30, 0) },
-            new Dictionary<string, object?> { ["sku"] = "B-2" },
+            new Dictionary<string, object?> { ["sku"] = "A-1", ["qty"] = 7, ["time"] = new TimeSpan(5, 30, 0), ["usd"] = 2m, ["pct"] = 40, ["eur"] = 1.5m },
+            new Dictionary<string, object?> { ["sku"] = "B-2", ["pct"] = 60 },
         };
 
-        using (var result = await _exporter.ExportAsync(data, definition, ExportFormat.Xlsx, Options()))
+        using (var result = await _exporter.ExportAsync(data, definition, ExportFormat.Xlsx, Options() with { Subtotals = new() }))
         {
             using var workbook = new XLWorkbook(result.Stream);
             var sheet = workbook.Worksheet("Stock");
@@ -123,6 +126,27 @@ public class TabularExportTests
             Assert.True(sheet.Cell(3, 2).IsEmpty());
             // La duracion se guarda como su numero de dias
             Assert.Equal(5.5 / 24, sheet.Cell(2, 3).Value.GetUnifiedNumber(), 9);
+            // El total de un porcentaje en escala 0-100 se guarda como proporcion, igual que sus celdas
+            Assert.Equal(0.4, sheet.Cell(2, 5).GetDouble());
+            Assert.Equal("Total general", sheet.Cell(4, 1).GetString());
+            Assert.Equal(0.5, sheet.Cell(4, 5).GetDouble());
+        }
+
+        using (var ods = await _exporter.ExportAsync(data, definition, ExportFormat.Ods, Options()))
+        {
+            // Cada columna de moneda muestra su propio simbolo
+            var content = ReadOdfXml(ods, "content.xml");
+            string SymbolOf(XElement cell)
+            {
+                var dataStyle = content.Descendants(StyleNs + "style")
+                    .Single(st => st.Attribute(StyleNs + "name")!.Value == cell.Attribute(TableNs + "style-name")!.Value)
+                    .Attribute(StyleNs + "data-style-name")!.Value;
+                return content.Descendants(NumberNs + "currency-style")
+                    .Single(st => st.Attribute(StyleNs + "name")!.Value == dataStyle)
+                    .Element(NumberNs + "currency-symbol")!.Value;
+            }
+            var row = OdsRows(content)[1];
+            Assert.Equal(["$", "€"], new[] { SymbolOf(row[3]), SymbolOf(row[5]) });
         }
 
         definition.Columns.Add(new ExportColumn { FieldId = "note", DisplayName = "Nota" });

@@ -59,6 +59,7 @@ internal static class TestData
     public static readonly XNamespace XLinkNs = "http://www.w3.org/1999/xlink";
     public static readonly XNamespace StyleNs = "urn:oasis:names:tc:opendocument:xmlns:style:1.0";
     public static readonly XNamespace FoNs = "urn:oasis:names:tc:opendocument:xmlns:xsl-fo-compatible:1.0";
+    public static readonly XNamespace NumberNs = "urn:oasis:names:tc:opendocument:xmlns:datastyle:1.0";
 
     /// <summary>Lee una parte XML de un paquete ODF.</summary>
     public static XDocument ReadOdfXml(ExportResult result, string entryName)

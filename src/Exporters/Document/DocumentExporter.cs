@@ -59,12 +59,12 @@ public class DocumentExporter : IDocumentExporter
 
         // Cabecera del documento desde el atributo [ExportDocument] si no se especifico
         var metadata = ModelAnalyzer.GetDocumentMetadata<T>();
-        // Values already set in options win; the attribute title and author only fill gaps, and
-        // options is modified in place.
+        // Values already set in options win; the attribute title and author only fill gaps, in a
+        // copy of options, so the caller's object is not modified.
         if (metadata?.Title is not null && options.Title is null)
-            options.Title = metadata.Title;
+            options = options with { Title = metadata.Title };
         if (metadata?.Author is not null && options.Author is null)
-            options.Author = metadata.Author;
+            options = options with { Author = metadata.Author };
 
         // RN-D5: columnas ausentes/null -> celda vacia; se tolera sin fallo
         var columnsByFieldId = columns.ToDictionary(c => c.FieldId);
@@ -112,11 +112,11 @@ public class DocumentExporter : IDocumentExporter
 
         // La cabecera viene de la propia definicion si no se sobreescribe por options.
         if (definition.Title is not null && options.Title is null)
-            options.Title = definition.Title;
+            options = options with { Title = definition.Title };
         // As with the typed overload, the definition only fills a title or author that options
         // left null.
         if (definition.Author is not null && options.Author is null)
-            options.Author = definition.Author;
+            options = options with { Author = definition.Author };
 
         var columnsByFieldId = columns.ToDictionary(c => c.FieldId);
         Func<string, object?> getValue = fieldId =>

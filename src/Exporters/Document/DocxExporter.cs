@@ -202,6 +202,7 @@ internal class DocxExporter
             // A blank line splits a field into paragraphs; single line breaks inside a paragraph
             // become separate Word paragraphs.
             var paragraphs = normalizedText.Split(new[] { "\n\n" }, StringSplitOptions.None);
+            var labelWritten = false;
 
             for (int pi = 0; pi < paragraphs.Length; pi++)
             {
@@ -218,11 +219,11 @@ internal class DocxExporter
 
                     var p = document.AddParagraph();
 
-                    // The label goes before the first line of the first paragraph only; comparing
-                    // by text means a later line equal to the first line would also receive the
-                    // label, and if the first paragraph is blank no label is written.
-                    if (pi == 0 && line == lines[0])
+                    // The label goes before the first line written for the field only, even when
+                    // a later line repeats it or the text begins with a blank line.
+                    if (!labelWritten)
                     {
+                        labelWritten = true;
                         p.AddFormattedText(col.DisplayName + ": ", bold: true)
                             .SetFontFamily("Calibri")
                             .SetFontSize(11);

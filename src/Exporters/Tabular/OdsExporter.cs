@@ -229,6 +229,7 @@ internal class OdsExporter
 
         // Decimal formats (por cada decimals único encontrado)
         var usedDecimals = new HashSet<int>();
+        var usedCurrencies = new HashSet<string>();
         foreach (var col in columns)
         {
             switch (col.DataType)
@@ -240,10 +241,10 @@ internal class OdsExporter
                         WriteDecimalNumberFormat(writer, col.Decimals);
                     break;
                 case ExportDataType.Currency:
-                    // Usar un offset alto para distinguir Currency de Decimal con mismo decimals
-                    if (usedDecimals.Add(1000 + col.Decimals))
+                    // Una moneda por decimales y símbolo, para que cada columna muestre el suyo
+                    if (usedCurrencies.Add(CurrencyStyleKey(col)))
                         WriteCurrencyNumberFormat(writer, col.Decimals,
-                            col.CurrencySymbol ?? culture.NumberFormat.CurrencySymbol);
+                            col.CurrencySymbol ?? culture.NumberFormat.CurrencySymbol, CurrencyStyleKey(col));
                     break;
                 case ExportDataType.Percentage:
                     if (usedDecimals.Add(2000 + col.Decimals))
@@ -293,10 +294,10 @@ internal class OdsExporter
         writer.WriteEndElement();
     }
 
-    private static void WriteCurrencyNumberFormat(XmlWriter writer, int decimals, string currencySymbol)
+    private static void WriteCurrencyNumberFormat(XmlWriter writer, int decimals, string currencySymbol, string styleKey)
     {
         writer.WriteStartElement("number", "currency-style", NsNumber);
-        writer.WriteAttributeString("style", "name", NsStyle, $"NCur{decimals}");
+        writer.WriteAttributeString("style", "name", NsStyle, $"NCur{styleKey}");
 
         // Parte numérica
         writer.WriteStartElement("number", "number", NsNumber);
@@ -628,6 +629,7 @@ internal class OdsExporter
                 new CellStyleProps { HAlign = "end", Border = commonBorder });
 
         var usedDecimals = new HashSet<int>();
+        var usedCurrencies = new HashSet<string>();
         foreach (var col in columns)
         {
             switch (col.DataType)
@@ -641,8 +643,8 @@ internal class OdsExporter
                             new CellStyleProps { HAlign = "end", Border = commonBorder });
                     break;
                 case ExportDataType.Currency:
-                    if (usedDecimals.Add(1000 + col.Decimals))
-                        WriteCellStyle(writer, $"ceCur{col.Decimals}", dataStyleName: $"NCur{col.Decimals}",
+                    if (usedCurrencies.Add(CurrencyStyleKey(col)))
+                        WriteCellStyle(writer, $"ceCur{CurrencyStyleKey(col)}", dataStyleName: $"NCur{CurrencyStyleKey(col)}",
                             new CellStyleProps { HAlign = "end", Border = commonBorder });
                     break;
                 case ExportDataType.Percentage:
@@ -1507,7 +1509,7 @@ internal class OdsExporter
         {
             ExportDataType.Integer => "ceInt",
             ExportDataType.Decimal => $"ceDec{column.Decimals}",
-            ExportDataType.Currency => $"ceCur{column.Decimals}",
+            ExportDataType.Currency => $"ceCur{CurrencyStyleKey(column)}",
             ExportDataType.Percentage => $"cePct{column.Decimals}",
             ExportDataType.Date => "ceDate",
             ExportDataType.DateTime => "ceDateTime",
@@ -1538,13 +1540,22 @@ internal class OdsExporter
         {
             ExportDataType.Integer => "NInt",
             ExportDataType.Decimal => $"NDec{column.Decimals}",
-            ExportDataType.Currency => $"NCur{column.Decimals}",
+            ExportDataType.Currency => $"NCur{CurrencyStyleKey(column)}",
             ExportDataType.Percentage => $"NPct{column.Decimals}",
             ExportDataType.Date => "NDate",
             ExportDataType.DateTime => "NDateTime",
             ExportDataType.Time => "NTime",
             _ => null
         };
+
+    /// <summary>
+    /// Sufijo de los estilos de moneda: los decimales y, si la columna fija su símbolo, sus bytes
+    /// UTF-8 en hexadecimal (p. ej. "2_E282AC" para €), válidos en un nombre de estilo.
+    /// </summary>
+    private static string CurrencyStyleKey(ColumnDefinition column) =>
+        column.CurrencySymbol == null
+            ? $"{column.Decimals}"
+            : $"{column.Decimals}_{Convert.ToHexString(Encoding.UTF8.GetBytes(column.CurrencySymbol))}";
 
     private static string ResolveBaseHAlign(ColumnDefinition column) =>
         column.DataType switch

@@ -50,8 +50,8 @@ public class TabularExporter : ITabularExporter
         // unsupported format fails before any other work.
         ValidateTabularFormat(format);
 
-        // A null options value gets a fresh instance, so the sheet-name change below only affects
-        // caller-supplied objects when one was passed.
+        // A null options value gets a fresh instance; the sheet-name change below works on a copy,
+        // so the caller's object is never modified.
         options ??= new TabularOptions();
 
         // Analizar el modelo una sola vez
@@ -61,10 +61,10 @@ public class TabularExporter : ITabularExporter
         // Aplicar metadatos del documento si existen
         if (docMeta?.Title is not null && options.SheetName == "Datos")
         {
-            // This writes into the caller's options object, so the title carries over if the same
-            // instance is reused. "Datos" is treated as "not set", so a caller who sets exactly
+            // This writes into a copy of the caller's options, so a reused instance keeps its own
+            // sheet name. "Datos" is treated as "not set", so a caller who sets exactly
             // "Datos" still gets the title instead.
-            options.SheetName = docMeta.Title;
+            options = options with { SheetName = docMeta.Title };
         }
 
         // Pre-indexar columnas por FieldId para evitar FirstOrDefault lineal en cada celda.
@@ -121,7 +121,7 @@ public class TabularExporter : ITabularExporter
         // Aplicar metadatos de la definición si existen
         if (definition.Title is not null && options.SheetName == "Datos")
         {
-            options.SheetName = definition.Title;
+            options = options with { SheetName = definition.Title };
         }
 
         // Pre-indexar columnas por FieldId para búsqueda O(1) por celda

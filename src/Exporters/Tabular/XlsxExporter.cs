@@ -400,7 +400,11 @@ internal class XlsxExporter
                     // The value is converted from decimal to double because cells take double. The
                     // number format is set per cell here, because this row is styled again later
                     // by ApplyColumnFormats over the same range.
-                    cell.SetValue((double)subtotalValue.Value);
+                    // Percentages on a 0-100 scale become ratios, as in WriteNumericCell.
+                    var total = subtotalValue.Value;
+                    if (col.DataType == ExportDataType.Percentage && (total > 1 || total < -1))
+                        total = total / 100m;
+                    cell.SetValue((double)total);
                     var numberFormat = GetExcelNumberFormat(col, culture);
                     if (numberFormat != null)
                     {
