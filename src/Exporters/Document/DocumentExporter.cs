@@ -15,9 +15,9 @@ namespace AlroMex.Exporters.Document;
 /// <summary>
 /// Implementacion del exportador documental: orquesta el pipeline completo
 /// ModelAnalyzer → Generador documental → ExportResult y aplica validacion
-/// de formato (solo Docx/Odt/Txt) con fallo rapido (CA-E8).
-/// Delega en la logica ya implementada de <see cref="ModelAnalyzer"/> (SPEC-URS02-02)
-/// y se apoya en Core/ ya implementado (SPEC-URS02-03).
+/// de formato (solo Docx/Odt/Txt) con fallo rapido.
+/// Delega en la logica de <see cref="ModelAnalyzer"/>
+/// y se apoya en Core/.
 /// </summary>
 public class DocumentExporter : IDocumentExporter
 {
@@ -41,10 +41,10 @@ public class DocumentExporter : IDocumentExporter
 
     /// <inheritdoc />
     /// <exception cref="ValidationException">
-    /// Si el modelo no puede procesarse segun su mapeo/atributos (CA-E6).
+    /// Si el modelo no puede procesarse segun su mapeo/atributos.
     /// </exception>
     /// <exception cref="ArgumentException">
-    /// Si el formato no es documental (CA-E8 / RN-V8) — fallo rapido antes del pipeline.
+    /// Si el formato no es documental — fallo rapido antes del pipeline.
     /// </exception>
     public Task<ExportResult> ExportAsync<T>(T data, ExportFormat format, DocumentOptions? options = null) where T : class
     {
@@ -66,7 +66,7 @@ public class DocumentExporter : IDocumentExporter
         if (metadata?.Author is not null && options.Author is null)
             options = options with { Author = metadata.Author };
 
-        // RN-D5: columnas ausentes/null -> celda vacia; se tolera sin fallo
+        // Columnas ausentes/null -> celda vacia; se tolera sin fallo
         var columnsByFieldId = columns.ToDictionary(c => c.FieldId);
         // The lookup only receives FieldIds taken from these same columns, so the indexer does not
         // miss; a null value is passed on to the formatter.
@@ -91,10 +91,10 @@ public class DocumentExporter : IDocumentExporter
 
     /// <inheritdoc />
     /// <exception cref="ValidationException">
-    /// Si la definicion no puede procesarse segun su definicion/atributos (CA-E6).
+    /// Si la definicion no puede procesarse segun su definicion/atributos.
     /// </exception>
     /// <exception cref="ArgumentException">
-    /// Si el formato no es documental (CA-E8 / RN-V8) — fallo rapido antes del pipeline.
+    /// Si el formato no es documental — fallo rapido antes del pipeline.
     /// </exception>
     public Task<ExportResult> ExportAsync(
         IDictionary<string, object?> data,

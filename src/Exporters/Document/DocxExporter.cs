@@ -12,11 +12,10 @@ namespace AlroMex.Exporters.Document;
 
 /// <summary>
 /// Generador de documentos Word usando OfficeIMO.Word.
-/// Implementa RF-08/09/11 y CA-08/09/11 de la HUDD.
 /// </summary>
 /// <remarks>
-/// <para><b>RN-06:</b> CultureInfo configurable para fechas y decimales.</para>
-/// <para><b>RN-D5:</b> Celdas vacias/null se respetan sin fallo.</para>
+/// <para>CultureInfo configurable para fechas y decimales.</para>
+/// <para>Celdas vacias/null se respetan sin fallo.</para>
 /// </remarks>
 internal class DocxExporter
 {
@@ -136,7 +135,6 @@ internal class DocxExporter
     /// Layout Sections: agrupa por GroupName en secciones con cabecera Heading2,
     /// ordenadas por GroupOrder y luego GroupName, y ordena dentro de cada grupo por Order asc.
     /// Columnas sin GroupName van en "Otros datos".
-    /// CA-FUN17, RN-F5, RN-F6, RN-F7, RN-F8.
     /// </summary>
     private static void RenderSectionsLayout(
         WordDocument document,
@@ -185,7 +183,6 @@ internal class DocxExporter
     /// <summary>
     /// Layout Narrative: un parrafo por linea de cada campo en el orden de las columnas,
     /// con la etiqueta en negrita delante de la primera linea. Lineas vacias se omiten.
-    /// CA-FUN18, RN-F9, RN-F10, RN-F11.
     /// </summary>
     private static void RenderNarrativeLayout(
         WordDocument document,
@@ -260,7 +257,7 @@ internal class DocxExporter
             var value = getValue(col.FieldId);
             var formatted = ValueFormatter.FormatAsText(value, col, culture);
 
-            // RN-09: etiqueta en negrita
+            // Etiqueta en negrita
             var labelCell = table.Rows[i].Cells[0];
             var labelParagraph = labelCell.Paragraphs[0];
             labelParagraph.Text = col.DisplayName + ":";
@@ -268,7 +265,7 @@ internal class DocxExporter
             labelParagraph.FontFamily = "Calibri";
             labelParagraph.FontSize = 11;
 
-            // RN-D5: celda vacia se respeta sin fallo
+            // Celda vacia se respeta sin fallo
             var valueCell = table.Rows[i].Cells[1];
             var valueParagraph = valueCell.Paragraphs[0];
             valueParagraph.Text = formatted;
