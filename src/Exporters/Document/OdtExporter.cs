@@ -23,11 +23,6 @@ internal class OdtExporter
     private const string NsXLink = "http://www.w3.org/1999/xlink";
 
     private const string CorporateColor = "#2c3e50";
-    /// <summary>
-    /// This constant is never referenced in the shown code; CorporateColor is the one that gets
-    /// written.
-    /// </summary>
-    private const string CorporateColorNoHash = "2c3e50";
 
     private const string DefaultGroupName = "Otros datos";
 

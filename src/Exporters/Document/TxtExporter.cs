@@ -142,8 +142,7 @@ internal class TxtExporter
         // Ungrouped columns
         if (ungroupedColumns.Count > 0)
         {
-            // This literal repeats DefaultGroupName; changing one does not change the other.
-            sb.AppendLine("=== Otros datos ===");
+            sb.AppendLine($"=== {DefaultGroupName} ===");
             foreach (var col in ungroupedColumns)
             {
                 var value = getValue(col.FieldId);

@@ -1,8 +1,6 @@
 using System.Globalization;
-using System.IO.Compression;
 using System.Text;
 using System.Xml;
-using AlroMex;
 using AlroMex.Core;
 using AlroMex.Models;
 using AlroMex.Exporters.Odf;

@@ -608,7 +608,7 @@ internal class XlsxExporter
     /// </summary>
     private static string? GetExcelNumberFormat(ColumnDefinition column, CultureInfo culture)
     {
-        var format = column.DataType switch
+        return column.DataType switch
         {
             ExportDataType.Integer => "#,##0",
             ExportDataType.Decimal => "#,##0" + GetDecimalPart(column.Decimals),
@@ -617,10 +617,8 @@ internal class XlsxExporter
             ExportDataType.Date => column.Format ?? ConvertToExcelDateFormat(culture.DateTimeFormat.ShortDatePattern),
             ExportDataType.DateTime => column.Format ?? ConvertToExcelDateFormat(culture.DateTimeFormat.ShortDatePattern + " " + culture.DateTimeFormat.ShortTimePattern),
             ExportDataType.Time => column.Format ?? ConvertToExcelDateFormat(culture.DateTimeFormat.ShortTimePattern),
-            _ => (string?)null
+            _ => null
         };
-
-        return format;
     }
 
     /// <summary>
