@@ -9,7 +9,7 @@ namespace AlroMex.Attributes;
 public class ExportColumnAttribute : Attribute
 {
     /// <summary>
-    /// With no name, the exported column has no explicit name on this attribute.
+    /// Sin nombre, la columna toma el nombre de la propiedad en texto legible.
     /// </summary>
     public ExportColumnAttribute()
     {
@@ -41,12 +41,12 @@ public class ExportColumnAttribute : Attribute
     public string? CurrencySymbol { get; set; }
 
     /// <summary>
-    /// Para Boolean, texto a mostrar cuando es true (default: "Sí" o "Yes")
+    /// Para Boolean, texto a mostrar cuando es true (default: "Si")
     /// </summary>
     public string? TrueText { get; set; }
 
     /// <summary>
-    /// Para Boolean, texto a mostrar cuando es false (default: "No" o "No")
+    /// Para Boolean, texto a mostrar cuando es false (default: "No")
     /// </summary>
     public string? FalseText { get; set; }
 

@@ -44,7 +44,7 @@ public class ColumnDefinition
     public string? Format { get; init; }
 
     /// <summary>
-    /// ISO 4217 currency symbol for currency values (e.g. "USD").
+    /// Currency symbol for currency values (e.g. "€").
     /// When null, the symbol from the specified CultureInfo is used.
     /// </summary>
     public string? CurrencySymbol { get; init; }

@@ -24,7 +24,7 @@ public enum ExportFormat
 /// </summary>
 public enum ExportDataType
 {
-    /// <summary>Deteccion automatica por sufijo o contenido</summary>
+    /// <summary>Deteccion automatica por el tipo de la propiedad</summary>
     Auto,
     /// <summary>Texto</summary>
     Text,
